@@ -1,0 +1,80 @@
+#region Using Directives
+
+
+using MobiBackupCE;
+using MobiBackupCE.Common;
+using MobiBackupCE.Engine.Core;
+using MobiBackupCE.Engine.Events;
+using MobiBackupCE.Engine.Sections;
+using MobiBackupCE.Engine;
+#endregion Using Directives
+
+
+
+namespace MobiBackupCE.Engine.Sections
+{
+    // Wrapper classes for Dialogs and Forms.
+    public class GlobalFormWrapper
+    {
+        private ProgressFormWrapper _ProgressForm;
+
+        private IOErrorFormWrapper _IOErrorForm;
+
+        /// <summary>
+        /// Reporting class used by the library.
+        /// </summary>
+        private fsReport _UserReport;
+
+        /// <summary>
+        /// The underlying format.
+        /// </summary>
+        private ArchivIOWriter _FormatWriteProvider;
+
+        private ArchivIOReader _FormatReadProvider;
+
+        public GlobalFormWrapper()
+        {
+            _UserReport = new MemoryNotify();
+            _FormatWriteProvider = new MobiBackupCE.Engine.IO.TORTAZOArchiveIOWriter();
+            _FormatWriteProvider.UserReport = this._UserReport;
+            _FormatReadProvider = new MobiBackupCE.Engine.IO.TORTAZOArchiveIOReader();
+            _FormatReadProvider.UserReport = this._UserReport;
+        }
+
+        #region Properties
+
+        public ProgressFormWrapper ProgressForm
+        {
+            get { return _ProgressForm; }
+            set { _ProgressForm = value; }
+        }
+
+        public IOErrorFormWrapper IOErrorForm
+        {
+            get { return _IOErrorForm; }
+            set { _IOErrorForm = value; }
+        }
+
+        public fsReport UserReport
+        {
+            get { return _UserReport; }
+            set { _UserReport = value; }
+        }
+
+        public ArchivIOWriter FormatWriteProvider
+        {
+            get { return _FormatWriteProvider; }
+            set { _FormatWriteProvider = value; }
+        }
+
+        public ArchivIOReader FormatReadProvider
+        {
+            get { return _FormatReadProvider; }
+            set { _FormatReadProvider = value; }
+        }
+
+        #endregion 
+
+    }
+
+}
