@@ -8,8 +8,6 @@ using TORTAZO.Elements;
 
 using MobiBackupCE.Engine;
 using MobiBackupCE.Engine.Core;
-using MobiBackupCE.Common;
-using MobiBackupCE.Common.Statics;
 
 #endregion Using Directives
 

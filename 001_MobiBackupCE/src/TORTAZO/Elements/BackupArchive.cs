@@ -5,7 +5,6 @@ using System.IO.Compression;
 
 using MobiBackupCE.Engine;
 using MobiBackupCE.Engine.Abstracts;
-using MobiBackupCE.Common;
 
 #endregion Using Directives
 

@@ -1,7 +1,6 @@
 #region Using Directives
 
 
-using MobiBackupCE.Common;
 
 #endregion Using Directives
     

@@ -7,8 +7,6 @@ using System.IO;
 using MobiBackupCE.Engine.Core;
 
 using MobiBackupCE.Engine;
-using MobiBackupCE.Common;
-using MobiBackupCE.Common.Statics;
 
 #endregion Using Directives
 

@@ -15,7 +15,6 @@ using MobiBackupCE.Engine.Core;
 using MobiBackupCE.Engine.Globals;
 using TORTAZO.IO;
 using TORTAZO.Elements;
-using zlibcewrp;
 
 namespace MobiBackupCE.Engine.IO
 {
@@ -27,6 +26,15 @@ namespace MobiBackupCE.Engine.IO
         static string Recover_ItemIndex = "%%RECOV::ITEMINDEX";
         static string Recover_DirIndex = "%%RECOV::DIR";
         #endregion 
+    }
+}
+
+namespace MobiBackupCE.Engine.Globals
+{
+    public static class fsSectionIds
+    {
+        // Ids returned by fsSection.GetIdentification(): FileSystemSection 1, FileSystemPIMSection 2.
+        public const int Paths = 3;
     }
 }
 
@@ -588,7 +596,7 @@ namespace MobiBackupCE.Engine.Threads
                         Interception = Engine.AddSection(T.Section, T.StrPattern);
                         Engine.Commit(T.Section);
                         if (T.Section.GetIdentification() == fsSectionIds.Paths)
-                            T.Section.UserReport.Notify((object)Sections.SmartGlobalFormWrapper.GLOBAL_PATHS_ADDFINISH, -1, -1);
+                            T.Section.UserReport.Notify((object)Sections.GlobalFormWrapper.GLOBAL_PATHS_ADDFINISH, -1, -1);
 
                         if (Interception) break;
                     }
@@ -640,7 +648,7 @@ namespace MobiBackupCE.Engine.Threads
         {
             if (_Globals != null)
             {
-                _Globals.UserReport.Notify((object)Sections.SmartGlobalFormWrapper.INTERCEPT_USER, -1, -1);
+                _Globals.UserReport.Notify((object)Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
             }
         }
         #endregion
@@ -763,7 +771,7 @@ namespace MobiBackupCE.Engine.Threads
         protected override void OnInterception()
         {
             if (base.Globals != null) {
-                base.Globals.UserReport.Notify((object)Sections.SmartGlobalFormWrapper.INTERCEPT_USER, -1, -1);
+                base.Globals.UserReport.Notify((object)Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
             }
             base.OnInterception();
         }
@@ -812,7 +820,7 @@ namespace MobiBackupCE.Engine.Threads
                         if (RI.Owner.GetIdentification() == fsSectionIds.Paths)
                         {
                             RI.Owner.ExecutePreload(RI.Destination.NewDestination);
-                            RI.Owner.UserReport.Notify((object)Sections.SmartGlobalFormWrapper.GLOBAL_PATHS_RESTOREFINISH, -1, -1);
+                            RI.Owner.UserReport.Notify((object)Sections.GlobalFormWrapper.GLOBAL_PATHS_RESTOREFINISH, -1, -1);
                         }
                     }
                     catch(Exception x)
@@ -862,7 +870,7 @@ namespace MobiBackupCE.Engine.Threads
         {
             if (base.Globals != null)
             {
-                base.Globals.UserReport.Notify((object)Sections.SmartGlobalFormWrapper.INTERCEPT_USER, -1, -1);
+                base.Globals.UserReport.Notify((object)Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
             }
             base.OnInterception();
         }

@@ -20,7 +20,7 @@ namespace MobiBackupCE.Engine.IO
         #region private members
 
         private ArchivBaseClass _ArchiveBase;
-        private MobiBackupCE.Engine.Core.fsReport _UserReport;
+        private MobiBackupCE.fsReport _UserReport;
         private long _FinishedBytes;
 
         SuspendableThread _CEThreadHandler;
@@ -34,7 +34,7 @@ namespace MobiBackupCE.Engine.IO
             get { return _ArchiveBase; }
         }
 
-        public MobiBackupCE.Engine.Core.fsReport UserReport
+        public MobiBackupCE.fsReport UserReport
         {
             set { _UserReport = value; }
         }

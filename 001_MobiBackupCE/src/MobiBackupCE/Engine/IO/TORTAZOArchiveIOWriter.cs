@@ -18,7 +18,7 @@ namespace MobiBackupCE.Engine.IO
         #region private members
 
         private ArchivBaseClass _ArchiveBase;
-        private MobiBackupCE.Engine.Core.fsReport _UserReport;
+        private MobiBackupCE.fsReport _UserReport;
 
 
         private void Write_File_UnCompressed(FileStream f)
@@ -248,7 +248,7 @@ namespace MobiBackupCE.Engine.IO
             set { _ArchiveBase = value; }
             get { return _ArchiveBase; }
         }
-        public MobiBackupCE.Engine.Core.fsReport UserReport
+        public MobiBackupCE.fsReport UserReport
         {
             set { _UserReport = value; }
         }

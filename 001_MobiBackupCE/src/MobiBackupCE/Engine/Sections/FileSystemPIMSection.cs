@@ -1,8 +1,6 @@
 using MobiBackupCE;
-using MobiBackupCE.Common;
 using MobiBackupCE.Engine.Core;
 
-using MobiBackupCE.Engine.Events;
 
 using TORTAZO.Elements;
 

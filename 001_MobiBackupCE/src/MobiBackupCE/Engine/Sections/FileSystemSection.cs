@@ -3,10 +3,8 @@
 using System;
 
 using MobiBackupCE;
-using MobiBackupCE.Common;
 using MobiBackupCE.Engine.Core;
 
-using MobiBackupCE.Engine.Events;
 
 using TORTAZO.Elements;
 

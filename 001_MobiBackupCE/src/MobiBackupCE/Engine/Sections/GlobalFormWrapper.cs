@@ -2,9 +2,7 @@
 
 
 using MobiBackupCE;
-using MobiBackupCE.Common;
 using MobiBackupCE.Engine.Core;
-using MobiBackupCE.Engine.Events;
 using MobiBackupCE.Engine.Sections;
 using MobiBackupCE.Engine;
 #endregion Using Directives
@@ -16,6 +14,11 @@ namespace MobiBackupCE.Engine.Sections
     // Wrapper classes for Dialogs and Forms.
     public class GlobalFormWrapper
     {
+        // Notify objects of the threads: the user interrupted, the paths section was added or restored.
+        public const int INTERCEPT_USER = 100;
+        public const int GLOBAL_PATHS_ADDFINISH = 101;
+        public const int GLOBAL_PATHS_RESTOREFINISH = 102;
+
         private ProgressFormWrapper _ProgressForm;
 
         private IOErrorFormWrapper _IOErrorForm;
