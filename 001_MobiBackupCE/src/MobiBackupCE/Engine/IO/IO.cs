@@ -63,7 +63,7 @@ namespace MobiBackupCE
             set { _EndStreamCallBack = value;}
         }
         #region Threading gubbins
-        AutoResetEvent _Cancel;
+        AutoResetEvent _Cancel = new AutoResetEvent(false);
         Queue _Queue;
         public Queue Queue
         {
