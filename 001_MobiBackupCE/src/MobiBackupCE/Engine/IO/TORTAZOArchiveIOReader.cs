@@ -570,7 +570,7 @@ namespace MobiBackupCE.Engine.IO
                 string result_directory = this.ResolveDirectoryStructur(ReadItem);
                 if (result_directory != string.Empty)
                 {
-                    result_directory = result_directory + "\\" + ReadItem.URI;
+                    result_directory = result_directory + System.IO.Path.DirectorySeparatorChar + ReadItem.URI;
                 }
                 else { result_directory = ReadItem.URI; }
 
@@ -756,7 +756,7 @@ namespace MobiBackupCE.Engine.IO
                 if (result.Layer > 0)
                 {
                     string directory_result;
-                    if (result.Layer > 1) { directory_result = "\\" + (result.DirectoryName); }
+                    if (result.Layer > 1) { directory_result = System.IO.Path.DirectorySeparatorChar + (result.DirectoryName); }
                     else { directory_result = result.DirectoryName; }
 
                     byte layer = result.Layer;
@@ -766,7 +766,7 @@ namespace MobiBackupCE.Engine.IO
                         if (result == null) { throw new Exception("Directory structure broken. Error x9"); }
                         else
                         {
-                            if (layer > 2) { directory_result = directory_result.Insert(0, "\\" + result.DirectoryName); }
+                            if (layer > 2) { directory_result = directory_result.Insert(0, System.IO.Path.DirectorySeparatorChar + result.DirectoryName); }
                             else { directory_result = directory_result.Insert(0, result.DirectoryName); }
                             layer = result.Layer;
                         }
