@@ -146,9 +146,10 @@ namespace MobiBackupCE.Example
             }
             List<string> rest = new List<string>(args);
             Caller caller = new Caller();
-            int pause = TakeOption(rest, "--pause") == null ? 0 : int.Parse(TakeOption(rest, "--pause", true));
+            string pauseOption = TakeOption(rest, "--pause");
+            int pause = pauseOption == null ? 0 : int.Parse(pauseOption);
             bool cancel = rest.Remove("--cancel");
-            string answer = TakeOption(rest, "--on-error", true);
+            string answer = TakeOption(rest, "--on-error");
             if (answer != null) caller.IOError.Answer = (EventErrArgs.Instruction)Enum.Parse(typeof(EventErrArgs.Instruction), answer, true);
             string command = rest[0];
             Converter<string, string> full = delegate(string a) { return string.Join("|", Array.ConvertAll(a.Split('|'), Path.GetFullPath)); };
@@ -218,12 +219,12 @@ namespace MobiBackupCE.Example
             Finished.WaitOne();
         }
 
-        static string TakeOption(List<string> args, string name, bool remove = false)
+        static string TakeOption(List<string> args, string name)
         {
             int i = args.IndexOf(name);
             if (i < 0 || i + 1 >= args.Count) return null;
             string value = args[i + 1];
-            if (remove) args.RemoveRange(i, 2);
+            args.RemoveRange(i, 2);
             return value;
         }
     }
