@@ -225,7 +225,7 @@ namespace MobiBackupCE.Engine
                                 }
                                 else
                                 {
-                                    DiskManagement.RequireSpace(DiskManagement.GetFreeSpace(@"\"),
+                                    DiskManagement.RequireSpace(DiskManagement.GetFreeSpace(System.IO.Path.DirectorySeparatorChar.ToString()),
                                     param.CompleteProcess);
                                 }
                                 break;
