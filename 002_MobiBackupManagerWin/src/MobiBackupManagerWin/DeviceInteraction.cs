@@ -132,7 +132,7 @@ namespace MobiBackupManagerWin
                             switch (operation)
                             {
                                 case InterAction.CopyFiles:
-                                    FileInfo finfo = new FileInfo(file);
+                                    FileInfo finfo = new FileInfo(file.Replace('\\', Path.DirectorySeparatorChar));
 
                                     // Only the file name is kept, not the device folder. Copies of
                                     // equally named files differ only by the time stamp.
