@@ -110,6 +110,8 @@ namespace MobiBackup.Tests
             Assert.False(File.Exists(Path.Combine(backups, "dev.tortazo")));
             Assert.Equal(0, form.listDevice.Items.Count);
             Assert.Equal(1, form.listDesktop.Items.Count);
+            Assert.Equal(MobiBackupManagerWin.Properties.Resources.TxtOk, form.status.Text);
+            Assert.Equal(form.progress.Maximum, form.progress.Value);
         }
 
         [Fact]

@@ -99,7 +99,7 @@ namespace MobiBackupManagerWin
         }
 
         // Runs the interaction off the UI thread, then refreshes both lists.
-        DeviceInteraction Start(string[] files, string target, ThreadStart work)
+        void Start(string[] files, string target, Action<DeviceInteraction> work)
         {
             DeviceInteraction di = new DeviceInteraction();
             di.Connection = Connection;
@@ -108,10 +108,9 @@ namespace MobiBackupManagerWin
             di.InvokeInstance = this;
             di.OnProgress = OnProgress;
             di.OnExcept = OnExcept;
-            Worker = new Thread(delegate() { work(); BeginInvoke(new EventHandler(RefreshLists), this, EventArgs.Empty); });
+            Worker = new Thread(delegate() { work(di); BeginInvoke(new EventHandler(RefreshLists), this, EventArgs.Empty); });
             Worker.IsBackground = true;
             Worker.Start();
-            return di;
         }
 
         public void OnProgress(EventArgsProgress e)
@@ -137,9 +136,7 @@ namespace MobiBackupManagerWin
 
         public void CopyToDesktop_Click(object sender, EventArgs e)
         {
-            string[] files = Selected(listDevice);
-            DeviceInteraction di = null;
-            di = Start(files, DesktopFolder, delegate()
+            Start(Selected(listDevice), DesktopFolder, delegate(DeviceInteraction di)
             {
                 di.GetFromDevice(DeviceInteraction.InterAction.CopyFiles);
                 if ((DialogResult)Invoke(Ask, Res.QDelAllCopiedFiles, Res.TxtDevice, MessageBoxButtons.YesNo) == DialogResult.Yes)
@@ -150,8 +147,7 @@ namespace MobiBackupManagerWin
         public void DeleteOnDevice_Click(object sender, EventArgs e)
         {
             if (Ask(Res.QDeleteFiles, Res.TxtDevice, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-            DeviceInteraction di = null;
-            di = Start(Selected(listDevice), DesktopFolder, delegate()
+            Start(Selected(listDevice), DesktopFolder, delegate(DeviceInteraction di)
             {
                 di.GetFromDevice(DeviceInteraction.InterAction.DeleteFiles);
                 if (di.WasError) Invoke(Ask, Res.TxtDelError, Res.TxtError, MessageBoxButtons.OK);
@@ -160,14 +156,12 @@ namespace MobiBackupManagerWin
 
         public void CopyToDevice_Click(object sender, EventArgs e)
         {
-            DeviceInteraction di = null;
-            di = Start(Selected(listDesktop), DeviceFolder, delegate() { di.GetFromDesktop(DeviceInteraction.InterAction.CopyFiles); });
+            Start(Selected(listDesktop), DeviceFolder, delegate(DeviceInteraction di) { di.GetFromDesktop(DeviceInteraction.InterAction.CopyFiles); });
         }
 
         public void DeleteOnDesktop_Click(object sender, EventArgs e)
         {
-            DeviceInteraction di = null;
-            di = Start(Selected(listDesktop), DeviceFolder, delegate() { di.GetFromDesktop(DeviceInteraction.InterAction.DeleteFiles); });
+            Start(Selected(listDesktop), DeviceFolder, delegate(DeviceInteraction di) { di.GetFromDesktop(DeviceInteraction.InterAction.DeleteFiles); });
         }
 
         public void RunOnDevice_Click(object sender, EventArgs e)
