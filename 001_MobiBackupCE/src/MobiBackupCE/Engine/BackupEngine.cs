@@ -287,11 +287,11 @@ namespace MobiBackupCE.Engine
             _write.Write(section.NextAddress);
             _write.Write(section.SectionSize);
             
-            int SelectLength = section.SearchPattern.DirectoryName.Length;
+            int SelectLength = Encoding.Default.GetByteCount(section.SearchPattern.DirectoryName);
             _write.Write(SelectLength);
             _write.Write(Encoding.Default.GetBytes(section.SearchPattern.DirectoryName));
             
-            SelectLength = section.SectionName.Length;
+            SelectLength = Encoding.Default.GetByteCount(section.SectionName);
             _write.Write(SelectLength);
             _write.Write(Encoding.Default.GetBytes(section.SectionName));
             
@@ -325,11 +325,11 @@ namespace MobiBackupCE.Engine
                     _write.Write(section.NextAddress);
                     _write.Write(section.SectionSize);
 
-                    int SelectLength = section.SearchPattern.DirectoryName.Length;
+                    int SelectLength = Encoding.Default.GetByteCount(section.SearchPattern.DirectoryName);
                     _write.Write(SelectLength);
                     _write.Write(Encoding.Default.GetBytes(section.SearchPattern.DirectoryName));
 
-                    SelectLength = section.SectionName.Length;
+                    SelectLength = Encoding.Default.GetByteCount(section.SectionName);
                     _write.Write(SelectLength);
                     _write.Write(Encoding.Default.GetBytes(section.SectionName));
 

@@ -122,7 +122,7 @@ namespace TORTAZO.Elements
             get { return _DirName; }
             set
             { _DirName = value;
-              _NameLen = _DirName.Length;
+              _NameLen = System.Text.Encoding.Default.GetByteCount(_DirName);
             }
         }
 

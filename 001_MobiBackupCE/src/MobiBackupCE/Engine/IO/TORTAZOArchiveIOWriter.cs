@@ -223,7 +223,7 @@ namespace MobiBackupCE.Engine.IO
 
                 if (file.Source.Position > 0)
                 {
-                    int filenamesize = file._FileInfo.Name.Length;
+                    int filenamesize = Encoding.Default.GetByteCount(file._FileInfo.Name);
 
                     _ArchiveBase._write.Write((Byte)8);
                     _ArchiveBase._write.Write(file.Source.Position);
