@@ -33,7 +33,7 @@ namespace MobiBackupCE.Engine.IO
                 _Mode = Mode;
                 _Operation = op;
                 _ArchiveFile = new FileInfo(filename);
-                _Fs = new FileStream(filename, FileMode.OpenOrCreate);
+                _Fs = new FileStream(filename, _Operation == Operation.Open ? FileMode.Open : FileMode.OpenOrCreate);
 
                 // Operationen
                 switch (_Operation)
@@ -111,6 +111,8 @@ namespace MobiBackupCE.Engine.IO
         #region IDisposable Member
         public void Dispose()
         {
+            if (_Fs != null)
+                _Fs.Close();
         }
 
         #endregion
