@@ -21,7 +21,7 @@ namespace MobiBackupCE
         public bool GatheringDirectoryTree(PATTERN searchbase)
         {
 
-            TopDirectories = Directory.GetDirectories(searchbase.DirectoryName);
+            TopDirectories = GetDirectories(searchbase.DirectoryName);
             SubdirectoriesToProcess = new Queue<string>();
 
             foreach (string topdir in TopDirectories)
@@ -31,7 +31,7 @@ namespace MobiBackupCE
 
                 SubdirectoriesToProcess.Enqueue(topdir);
 
-                string[] subdirs = Directory.GetDirectories(topdir);
+                string[] subdirs = GetDirectories(topdir);
                 if(PushToQueue(subdirs))
                     return true;
             }
@@ -50,12 +50,19 @@ namespace MobiBackupCE
                 {
 
                     SubdirectoriesToProcess.Enqueue(s);
-                    if (PushToQueue(Directory.GetDirectories(s)))
+                    if (PushToQueue(GetDirectories(s)))
                         return true;
 
                 }
             }
             return false;
+        }
+
+        // A folder that cannot be listed has no subfolders to gather; CheckDirectoryAccess reports and skips it.
+        private static string[] GetDirectories(string dirname)
+        {
+            try { return Directory.GetDirectories(dirname); }
+            catch { return new string[0]; }
         }
 
         private Queue<string> SubdirectoriesToProcess;
@@ -175,6 +182,9 @@ namespace MobiBackupCE
 
                     if (pdir.EndOfDirList)
                         CurrentSubDirectories.Remove(pdir);
+
+                    if (dir == null)
+                        return GetNextDirectory();
 
                     if (dir.SubDirs.Length > 0)
                     {
@@ -426,8 +436,10 @@ namespace MobiBackupCE
                         {
                             resultArray = Directory.GetFiles(dirname, pattern);
                         }
-                        catch
+                        catch (Exception e)
                         {
+                            resultArray = new string[0];
+                            _UserReport.ProtocolMessage("Pattern " + pattern + " skipped in " + dirname, e);
                         }
                         finally
                         {
@@ -454,7 +466,12 @@ namespace MobiBackupCE
 
                 SortFileName sorting = new SortFileName();
                 Array.Sort(resultArray, sorting);
-                return resultArray;
+
+                // A file matched by several patterns is archived once.
+                List<string> unique = new List<string>();
+                foreach (string file in resultArray)
+                    if (!unique.Contains(file)) unique.Add(file);
+                return unique.ToArray();
 
             }
             catch (Exception e)
@@ -491,7 +508,7 @@ namespace MobiBackupCE
                 f = null;
             }
 
-            UserReport.Notify(Elements.Reportselector.EnumReport.progress, System.Convert.ToInt32(TotalAmout), 0);
+            UserReport.Notify(Elements.Reportselector.EnumReport.progress, System.Convert.ToInt32(Math.Min(TotalAmout, int.MaxValue)), 0);
 
             foreach (string filename in files)
             {
@@ -576,6 +593,10 @@ namespace MobiBackupCE
         {
             try
             {
+                // No directory block was written when the source directory could not be read.
+                if (LastDirectory == null)
+                    return;
+
                 long oldadress = LastDirectory.NextDirectoryAdress;
                 LastDirectory.NextDirectoryAdress = 0;
                 _Io.UpdateDirectory(LastDirectory, oldadress);
