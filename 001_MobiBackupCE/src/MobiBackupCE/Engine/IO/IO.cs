@@ -238,6 +238,7 @@ namespace MobiBackupCE.Engine.Abstracts
         {
             // called by main thread to stop the worker thread
             terminateEvent.Set();
+            Resume();
             thread.Join();
         }
 
@@ -611,14 +612,16 @@ namespace MobiBackupCE.Engine.Threads
             }
             finally
             {
-                UserReport.EndProcess();
+                if (UserReport != null)
+                    UserReport.EndProcess();
                 Engine.CloseArchiv();
                 #region Remove Job from List (untyped)
                 if (JobSave.Count > 0)
                     JobSave.Dequeue();
                 #endregion
                 #region Log
-                IOParameterProtocol = UserReport.GetProtocol();
+                if (UserReport != null)
+                    IOParameterProtocol = UserReport.GetProtocol();
                 try
                 {
                     if (fromCaller != null && FinishCall != null)
@@ -637,7 +640,8 @@ namespace MobiBackupCE.Engine.Threads
                         {
                             ExceptionList.Enqueue(IOParameterProtocol);
                         }
-                        fromCaller.Invoke(ProtocollCall, new EventArgs());
+                        if (fromCaller != null && ProtocollCall != null)
+                            fromCaller.Invoke(ProtocollCall, new EventArgs());
                     }
                 }
                 #endregion
@@ -712,7 +716,7 @@ namespace MobiBackupCE.Engine.Threads
                             {
                                 if (item != null)
                                 {
-                                    param.Owner.UserReport.Notify(item, Convert.ToInt32(param.CompleteProcess), Position);
+                                    param.Owner.UserReport.Notify(item, Convert.ToInt32(Math.Min(param.CompleteProcess, int.MaxValue)), Position);
                                 }
                             }
                         }
