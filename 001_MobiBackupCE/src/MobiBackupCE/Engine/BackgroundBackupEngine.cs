@@ -98,6 +98,7 @@ namespace MobiBackupCE.Engine
             }
             catch
             {
+                throw;
             }
         }
         #region Backgroundhandler -> Dreh und Angelpunkt

@@ -107,9 +107,10 @@ namespace MobiBackupCE.Engine
                 throw new Exception("End of stream reached; determined by BackupStream.");
             }
 
-            _ReadBytesChksum += count;
+            int read = _Base.Read(buffer, offset, count);
+            _ReadBytesChksum += read;
 
-            return _Base.Read(buffer, offset, count);
+            return read;
         }
 
         public override long Seek(long offset, SeekOrigin origin)
@@ -117,7 +118,7 @@ namespace MobiBackupCE.Engine
             switch (origin)
             {
                 case SeekOrigin.Begin:
-                    return _Base.Seek(_FromByte + offset, SeekOrigin.Begin);
+                    return _Base.Seek(_FromByte + offset, SeekOrigin.Begin) - _FromByte;
                 default:
                     throw new Exception("not supported.");
             }

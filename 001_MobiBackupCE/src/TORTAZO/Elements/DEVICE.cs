@@ -21,7 +21,7 @@ namespace TORTAZO.Elements
             get { return _DevName; }
             set
             {
-                if (value.Length > 20)
+                if (value.Length > 19)
                 {
                     _DevName = value.Substring(0, 19).PadRight(19);
                     return;
@@ -39,7 +39,7 @@ namespace TORTAZO.Elements
 
         public DEVICE(string DeviceName, int id)
         {
-            _DevName = DeviceName;
+            this.DeviceName = DeviceName;
             _DevId = id;
         }
 

@@ -297,7 +297,7 @@ namespace TORTAZO.Elements
         /// <returns>File as URI</returns>
         public override string ToString()
         {
-            return this._File.ToString();
+            return this._File != null ? this._File.ToString() : this._URI;
 
          }
         #endregion

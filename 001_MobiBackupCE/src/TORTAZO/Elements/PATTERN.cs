@@ -95,11 +95,11 @@ namespace TORTAZO.Elements
             get { return _Directory; }
             set
             {
-                _Directory = value;
-                if (_Directory.StartsWith("\\"))
+                if (value.StartsWith("\\"))
                 {
                     throw new Exception("Waring, directory name could not start with \\ See BugFix_Relative 0.71.3.");
                 }
+                _Directory = value;
             }
         }
 

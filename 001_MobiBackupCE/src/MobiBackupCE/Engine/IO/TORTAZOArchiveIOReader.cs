@@ -141,7 +141,10 @@ namespace MobiBackupCE.Engine.IO
                 _FinishedBytes = 0;
                 if (ReadDirectory(entrypoint.CurDirectoryAddress) != null)
                 {
-                    ReadBinaryFromDirectory(entrypoint, sectionProvider, destination, CEThreadHandler);
+                    if (!ReadBinaryFromDirectory(entrypoint, sectionProvider, destination, CEThreadHandler))
+                    {
+                        return true;
+                    }
 
                     DIRECTORY next = GetNextSubDirectory(entrypoint, entrypoint.Layer);
                     while (next != null)
@@ -562,6 +565,7 @@ namespace MobiBackupCE.Engine.IO
         MobiBackupCE.Engine.Threads.RestoreThread CEThreadHandler)
      {
             string outputfile = string.Empty;
+            string partialfile = null;
             _CEThreadHandler = CEThreadHandler;
             try
             {
@@ -670,6 +674,7 @@ namespace MobiBackupCE.Engine.IO
 
                     using (FileStream f = new FileStream(outputfile, FileMode.CreateNew))
                     {
+                        partialfile = outputfile;
                         if (ArchiveBase._read.PeekChar() != 7)
                         {
                             int guard = 0;
@@ -712,6 +717,7 @@ namespace MobiBackupCE.Engine.IO
                         }
                         f.Close();
                     }
+                    partialfile = null;
 
                     FileInfo write_back = new FileInfo(outputfile);
                     // Write back Attributes
@@ -720,6 +726,10 @@ namespace MobiBackupCE.Engine.IO
             }
             catch (Exception ex)
             {
+                // A file that failed its checks is not left behind half written.
+                if (partialfile != null)
+                    File.Delete(partialfile);
+
                 if (ReadItem != null)
                 {
                     _UserReport.ProtocolMessage("Skiped " + ReadItem.URI + ": Restore Error 8x", ex);
@@ -794,7 +804,8 @@ namespace MobiBackupCE.Engine.IO
 
                         filecash = new byte[read];
 
-                        ArchiveBase._read.Read(filecash, 0, read);
+                        if (ArchiveBase._read.Read(filecash, 0, read) < read)
+                            throw new Exception(load.GetFileName() + " ends before its size in the archive. ErrorCode: x108");
                         if (!ArchiveBase._Password.Equals(string.Empty))
                             AlgorithmicHelp.XOREnDecode(filecash, this.ArchiveBase._Key);
                         output.Write(filecash, 0, read);
