@@ -2,11 +2,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using MobiBackupCE;
 using MobiBackupCE.Engine;
 using MobiBackupCE.Engine.Core;
+using MobiBackupCE.Engine.Abstracts;
 using MobiBackupCE.Engine.IO;
+using MobiBackupCE.Engine.Sections;
 using MobiBackupCE.Example;
 using TORTAZO.Elements;
 using Xunit;
@@ -22,13 +26,15 @@ namespace MobiBackup.Tests
 
         public EngineTests()
         {
-            src = Path.Combine(root, "src");
+            src = Path.Combine(root, "src-ä");
             archive = Path.Combine(root, "b.tortazo");
             Directory.CreateDirectory(Path.Combine(src, "sub"));
             Directory.CreateDirectory(Path.Combine(src, "skip"));
             File.WriteAllText(Path.Combine(src, "a.txt"), "hello");
             File.WriteAllBytes(Path.Combine(src, "sub", "b.bin"), RandomBytes(200000, 1));
             File.WriteAllText(Path.Combine(src, "skip", "c.txt"), "excluded");
+            Directory.CreateDirectory(Path.Combine(src, "Ordner-ü"));
+            File.WriteAllText(Path.Combine(src, "Ordner-ü", "grüße.txt"), "grüße");
         }
 
         public void Dispose()
@@ -129,6 +135,18 @@ namespace MobiBackup.Tests
         }
 
         [Fact]
+        public void ArchiveFile_OpenOfMissingPathFails_DisposeReleasesIt()
+        {
+            string missing = Path.Combine(root, "missing.tortazo");
+            Assert.ThrowsAny<Exception>(() => new Caller().Open(missing, ArchivBaseClass.Operation.Open, ArchivBaseClass.Compression.None, ""));
+            Assert.False(File.Exists(missing));
+
+            Run("backup", archive, "none", "-", src);
+            using (new BackupEngine(archive, ArchivBaseClass.Operation.Open, ArchivBaseClass.Compression.None, new TORTAZO.IO.BackupSignature(), new TORTAZO.IO.ARCHIVE_HEADER("", 0, ""))) { }
+            File.Open(archive, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        }
+
+        [Fact]
         public void Open_RefusesWrongPasswordAndDamagedArchive()
         {
             Run("backup", archive, "none", "secret", src);
@@ -164,6 +182,63 @@ namespace MobiBackup.Tests
             restore.Restore(restore.Engine.GetSection().Cast<fsSection>().Last(), target, null);
             restore.Finished.WaitOne();
             Assert.True(Directory.GetFiles(target, "*", SearchOption.AllDirectories).Length < 5);
+        }
+
+        [Fact]
+        public void Backup_PatternThatCannotBeListed_IsSkippedAndReported()
+        {
+            Caller caller = new Caller();
+            Directory.SetCurrentDirectory("/");
+            caller.Open(archive, ArchivBaseClass.Operation.CreateNew, ArchivBaseClass.Compression.None, "");
+            caller.Engine.AddNewSection(new FileSystemSection("src", caller.Globals), new PATTERN("nosuch/*;*.txt", src.Substring(1), false));
+            caller.Engine.AddSections();
+            caller.Finished.WaitOne();
+            Thread.Sleep(1600);
+            Assert.Contains("Pattern nosuch/* skipped", caller.Protocol);
+            Caller reopened = Reopen();
+            Assert.Equal(new[] { "a.txt" }, reopened.List(reopened.Engine.GetSection()[0]).OfType<ITEM>().Select(i => i.GetFileName()));
+        }
+
+        [Fact]
+        public void Backup_DirectoryOverTwoGigabytes_IsArchived()
+        {
+            using (FileStream big = File.Create(Path.Combine(src, "big.bin"))) big.SetLength(3L << 30);
+            Caller caller = new Caller();
+            caller.Progress.GetCancelEvent().Set(); // ends the run after a.txt, before the big file is read
+            Start(caller, src).Finished.WaitOne();
+            caller.Engine.CloseArchiv();
+            Caller reopened = Reopen();
+            Assert.Contains("a.txt", reopened.List(reopened.Engine.GetSection()[0]).OfType<ITEM>().Select(i => i.GetFileName()));
+        }
+
+        [Fact]
+        public void AddSections_WithNothingLeftToAdd_EndsQuietly()
+        {
+            File.WriteAllBytes(Path.Combine(src, "old.tortazo"), new byte[1]); // leaves a protocol line
+            Caller caller = Start(new Caller(), src);
+            caller.Finished.WaitOne();
+            Thread.Sleep(1600);
+            Assert.Contains("Skiped archive file", caller.Protocol);
+            caller.Engine.AddSections();
+            SuspendableThread thread = (SuspendableThread)typeof(BackgroundBackupEngine).GetField("AddSectionThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(caller.Engine);
+            Assert.True(thread.Join(10000));
+        }
+
+        class LoopingThread : SuspendableThread
+        {
+            protected override void OnDoWork() { while (!SuspendIfNeeded()) Thread.Sleep(10); }
+            protected override void OnInterception() { }
+        }
+
+        [Fact]
+        public void TerminateAndWait_EndsASuspendedThread()
+        {
+            LoopingThread thread = new LoopingThread();
+            thread.Start();
+            thread.Suspend();
+            Thread.Sleep(100);
+            try { Assert.True(Task.Run(() => thread.TerminateAndWait()).Wait(5000)); }
+            finally { thread.Resume(); }
         }
 
         [Fact]
