@@ -43,5 +43,10 @@ namespace OpenNETCF.Desktop.Communication
                 if (line.StartsWith(name + "=", StringComparison.OrdinalIgnoreCase)) return line.Substring(name.Length + 1);
             return null;
         }
+
+        // The stand-in holds no handle between calls: closing a key has nothing to release.
+        public void Close()
+        {
+        }
     }
 }

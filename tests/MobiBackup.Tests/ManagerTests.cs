@@ -115,6 +115,19 @@ namespace MobiBackup.Tests
         }
 
         [Fact]
+        public void CopyDeviceFileWithoutExtension_GetsTimeStampedName()
+        {
+            File.WriteAllText(Path.Combine(backups, "nodot"), "x");
+            DeviceInteraction di = new DeviceInteraction();
+            di.Connection = new OpenNETCF.Desktop.Communication.RAPI();
+            di.files = new[] { "\\My Documents\\backup\\nodot" };
+            di.targetDir = pc;
+            di.GetFromDevice(DeviceInteraction.InterAction.CopyFiles);
+            Assert.False(di.WasError);
+            Assert.Equal("x", File.ReadAllText(Directory.GetFiles(pc, "nodot_*.tortazo").Single()));
+        }
+
+        [Fact]
         public void DeleteDeviceBackups_AfterQuestion()
         {
             MakeArchive(Path.Combine(backups, "dev.tortazo"), "device");

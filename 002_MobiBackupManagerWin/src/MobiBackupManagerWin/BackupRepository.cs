@@ -13,9 +13,11 @@ namespace MobiBackupManagerWin
     {
         public static string GetPath(FileInfo name)
         {
-            // Keeps only the text before the first dot. The time parts are not zero-padded. A name
-            // with no dot makes IndexOf return -1, and Substring then throws.
-            return name.Name.Substring(0,name.Name.IndexOf(".")) + "_" + DateTime.Now.Day.ToString() + "-" + DateTime.Now.Month.ToString() + "-" + DateTime.Now.Year.ToString() + "-" + DateTime.Now.Hour.ToString() + "-" + DateTime.Now.Minute.ToString() +  "-" + DateTime.Now.Second.ToString() + "-" + DateTime.Now.Millisecond.ToString() + ".tortazo";
+            // Keeps only the text before the first dot, or the whole name when it has none. The time
+            // parts are not zero-padded; they are all taken from one reading of the clock.
+            int dot = name.Name.IndexOf(".");
+            DateTime now = DateTime.Now;
+            return (dot < 0 ? name.Name : name.Name.Substring(0,dot)) + "_" + now.Day.ToString() + "-" + now.Month.ToString() + "-" + now.Year.ToString() + "-" + now.Hour.ToString() + "-" + now.Minute.ToString() +  "-" + now.Second.ToString() + "-" + now.Millisecond.ToString() + ".tortazo";
         }
 
         public static string GetPath(ARCHIVE_HEADER header)

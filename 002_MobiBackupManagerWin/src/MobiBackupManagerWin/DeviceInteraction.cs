@@ -320,12 +320,19 @@ namespace MobiBackupManagerWin
         public static bool RunOnDevice(string Parameter, RAPI connection)
         {
             // Returns false when the registry key is missing on the device. Otherwise it starts
-            // the program named by the key's Run value with Parameter and returns true.
+            // the program named by the key's Run value with Parameter, closes the key and returns true.
             CERegistryKey key = CERegistry.CurrentUser.OpenSubKey("Software\\bribetia.mobile\\MB");
 
             if (key == null) return false;
 
-            connection.CreateProcess(key.GetValue("Run").ToString(), Parameter);
+            try
+            {
+                connection.CreateProcess(key.GetValue("Run").ToString(), Parameter);
+            }
+            finally
+            {
+                key.Close();
+            }
 
             return true;
         }

@@ -42,7 +42,9 @@ namespace Mobile.Shared
             FileInfo info = new FileInfo(filename);
             if (info.Exists && ! overwrite)
             {
-                _read = XmlReader.Create(filename);
+                XmlReaderSettings readSettings = new XmlReaderSettings();
+                readSettings.IgnoreWhitespace = true;
+                _read = XmlReader.Create(filename, readSettings);
             }
             else
             {
@@ -121,8 +123,8 @@ namespace Mobile.Shared
                 for (int i = 0; i< count;i++)
                 {
                     // Each Read moves to the next node, which is expected to be the next section
-                    // element. Any whitespace or other node between sections breaks this, and
-                    // XmlWriter.Create writes without indentation by default.
+                    // element. The reader skips whitespace between sections, such as indentation
+                    // added by hand; any other node between them still breaks this.
                     _read.Read();
                     sectionName = _read.Name;
                     ht = this.ReadSection(_read.Name);
