@@ -469,8 +469,9 @@ namespace MobiBackupCE
 
                 // A file matched by several patterns is archived once.
                 List<string> unique = new List<string>();
+                HashSet<string> seen = new HashSet<string>();
                 foreach (string file in resultArray)
-                    if (!unique.Contains(file)) unique.Add(file);
+                    if (seen.Add(file)) unique.Add(file);
                 return unique.ToArray();
 
             }
