@@ -449,8 +449,6 @@ namespace MobiBackupCE
                         }
                     }
                 }
-                resultArray = null;
-                patterns = null;
                 resultArray = new string[CountFileEntries];
 
                 i = 0;
@@ -504,9 +502,7 @@ namespace MobiBackupCE
 
             foreach (string s in files)
             {
-                FileInfo f = new FileInfo(s);
-                TotalAmout += f.Length;
-                f = null;
+                TotalAmout += new FileInfo(s).Length;
             }
 
             UserReport.Notify(Elements.Reportselector.EnumReport.progress, System.Convert.ToInt32(Math.Min(TotalAmout, int.MaxValue)), 0);
@@ -559,7 +555,7 @@ namespace MobiBackupCE
             }
             return false;
         }
-        private long EntirePointAdress = (long)(-1);
+        private long EntirePointAdress = -1;
 
         /// <summary>
         /// Setzt die Adressierung für eine Directroy

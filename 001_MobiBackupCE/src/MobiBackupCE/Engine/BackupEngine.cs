@@ -307,10 +307,10 @@ namespace MobiBackupCE.Engine
             if (ResultFile.Seek(l_Delta, SeekOrigin.Current) == filePosition)
             {
                 // Validating
-                if (_read.PeekChar() != (int)0x04)
+                if (_read.PeekChar() != 0x04)
                 {
                     int workaround = 0;
-                    while (_read.PeekChar() != (int)0x04)
+                    while (_read.PeekChar() != 0x04)
                     {
                         workaround++;
                         if (workaround > 3) break;
@@ -367,10 +367,10 @@ namespace MobiBackupCE.Engine
                 if (ResultFile.Seek(_position, SeekOrigin.Begin) == _position)
                 {
                     /* workaround */
-                    if (_read.PeekChar() != (int)0x04)
+                    if (_read.PeekChar() != 0x04)
                     {
                         int inc = 0;
-                        while (_read.PeekChar() != (int)0x04)
+                        while (_read.PeekChar() != 0x04)
                         {
                             inc++;
                             if (inc > 3) break;

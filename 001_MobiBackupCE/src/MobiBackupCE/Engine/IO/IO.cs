@@ -418,10 +418,7 @@ namespace TORTAZO.IO
             if (_write.Seek(0, SeekOrigin.Begin) != 0) throw new Exception("Could not reach BOF");
             _write.Write(Version);
 
-            char[] buffer = new char[Device.DeviceName.Length];
-            buffer = Device.DeviceName.ToCharArray();
-            _write.Write(buffer);
-            buffer = null;
+            _write.Write(Device.DeviceName.ToCharArray());
 
             byte[] pwBuffer = System.Text.Encoding.Default.GetBytes(_Password.ToCharArray());
             AlgorithmicHelp.XOREnDecode(pwBuffer, HeaderPasswordEncryptionKey);
@@ -597,7 +594,7 @@ namespace MobiBackupCE.Engine.Threads
                         Interception = Engine.AddSection(T.Section, T.StrPattern);
                         Engine.Commit(T.Section);
                         if (T.Section.GetIdentification() == fsSectionIds.Paths)
-                            T.Section.UserReport.Notify((object)Sections.GlobalFormWrapper.GLOBAL_PATHS_ADDFINISH, -1, -1);
+                            T.Section.UserReport.Notify(Sections.GlobalFormWrapper.GLOBAL_PATHS_ADDFINISH, -1, -1);
 
                         if (Interception) break;
                     }
@@ -652,7 +649,7 @@ namespace MobiBackupCE.Engine.Threads
         {
             if (_Globals != null)
             {
-                _Globals.UserReport.Notify((object)Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
+                _Globals.UserReport.Notify(Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
             }
         }
         #endregion
@@ -775,7 +772,7 @@ namespace MobiBackupCE.Engine.Threads
         protected override void OnInterception()
         {
             if (base.Globals != null) {
-                base.Globals.UserReport.Notify((object)Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
+                base.Globals.UserReport.Notify(Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
             }
             base.OnInterception();
         }
@@ -824,7 +821,7 @@ namespace MobiBackupCE.Engine.Threads
                         if (RI.Owner.GetIdentification() == fsSectionIds.Paths)
                         {
                             RI.Owner.ExecutePreload(RI.Destination.NewDestination);
-                            RI.Owner.UserReport.Notify((object)Sections.GlobalFormWrapper.GLOBAL_PATHS_RESTOREFINISH, -1, -1);
+                            RI.Owner.UserReport.Notify(Sections.GlobalFormWrapper.GLOBAL_PATHS_RESTOREFINISH, -1, -1);
                         }
                     }
                     catch(Exception x)
@@ -874,7 +871,7 @@ namespace MobiBackupCE.Engine.Threads
         {
             if (base.Globals != null)
             {
-                base.Globals.UserReport.Notify((object)Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
+                base.Globals.UserReport.Notify(Sections.GlobalFormWrapper.INTERCEPT_USER, -1, -1);
             }
             base.OnInterception();
         }

@@ -76,7 +76,7 @@ namespace MobiBackupCE.Engine.IO
                 result = ReadDirectory(fileposition);
                 if (result != null)
                 {
-                    if (result.Layer > (int)entrypoint_layer) { return result; } else { return null; }
+                    if (result.Layer > entrypoint_layer) { return result; } else { return null; }
                 }
                 else { return null; };
             }
@@ -799,7 +799,7 @@ namespace MobiBackupCE.Engine.IO
                 {
                     if (!_CEThreadHandler.SuspendIfNeeded())
                     {
-                        if (len > 1024 * 980) { read = 1024 * 980; }
+                        if (len > ArchivBaseClass.C_BUFFSIZE) { read = ArchivBaseClass.C_BUFFSIZE; }
                         else { read = Convert.ToInt32(len); }
 
                         filecash = new byte[read];

@@ -29,12 +29,12 @@ namespace MobiBackupCE.Engine.IO
 
             try
             {
-                filecash = new byte[1024 * 980];
+                filecash = new byte[ArchivBaseClass.C_BUFFSIZE];
                 while (len > 0)
                 {
-                    // Wenn <1024 * 980 entsprechend neue Dimension setzen um nicht über Ende des Archives hinauszuschreiben
+                    // Wenn <C_BUFFSIZE entsprechend neue Dimension setzen um nicht über Ende des Archives hinauszuschreiben
                     // da Write_File_Uncompressed nicht exakt gelesene Bytes überprüft.
-                    if (len > 1024 * 980) { read = 1024 * 980; }
+                    if (len > ArchivBaseClass.C_BUFFSIZE) { read = ArchivBaseClass.C_BUFFSIZE; }
                     else { read = Convert.ToInt32(len); }
                     len = len - read;
                     f.Read(filecash, 0, read);
@@ -62,7 +62,7 @@ namespace MobiBackupCE.Engine.IO
                         level = 3;
                         break;
                     case ArchivBaseClass.Compression.Best:
-                        level = 9;
+                        level = ArchivBaseClass.C_BEST_COMPRESS_LEVEL;
                         break;
                 }
 
