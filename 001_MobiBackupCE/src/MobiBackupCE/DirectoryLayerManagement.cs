@@ -368,7 +368,7 @@ namespace MobiBackupCE
                 SetFinallyDirectoryAddress();
                 UserReport.Notify(Elements.Reportselector.EnumReport.progress, 100, 100);
                 _UserReport.Notify(Elements.Reportselector.EnumReport.processes, 2,2);
-                return EntirePointAdress;
+                return EntryPointAddress;
             }
             catch (Exception e)
             {
@@ -555,7 +555,7 @@ namespace MobiBackupCE
             }
             return false;
         }
-        private long EntirePointAdress = -1;
+        private long EntryPointAddress = -1;
 
         /// <summary>
         /// Setzt die Adressierung für eine Directroy
@@ -621,8 +621,8 @@ namespace MobiBackupCE
                     LastDirectory = currentDirectroy;
                     currentDirectroy.NextDirectoryAdress = _Io.WriteDirectory(currentDirectroy);
 
-                    if (this.EntirePointAdress == -1)
-                        this.EntirePointAdress = currentDirectroy.NextDirectoryAdress;
+                    if (this.EntryPointAddress == -1)
+                        this.EntryPointAddress = currentDirectroy.NextDirectoryAdress;
                 }
 
                 foreach (TORTAZO.Elements.ITEM item in this.FileInfosToWrite)

@@ -21,32 +21,32 @@ namespace MobiBackupCE.Engine
         BackupEngine _Engine;
         string _DeviceName;
 
-        private OnProtocol myEvent;
+        private OnProtocol _ProtocolEvent;
         public event OnProtocol OnProtcol
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                myEvent += value;
+                _ProtocolEvent += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                myEvent -= value;
+                _ProtocolEvent -= value;
             }
         }
-        private System.EventHandler myFinishEvent;
+        private System.EventHandler _FinishAddSectionsEvent;
         public event System.EventHandler OnFinishAddSections
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                myFinishEvent += value;
+                _FinishAddSectionsEvent += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                myFinishEvent -= value;
+                _FinishAddSectionsEvent -= value;
             }
         }
 
@@ -82,8 +82,8 @@ namespace MobiBackupCE.Engine
                 _Engine.ReOpenOrCreate();
 
                 // Event im Backgroundthread
-                this.ThreadControlPause = new EventHandler(ThreadControlCallBackEvent);
-                this.ThreadControlResume = new EventHandler(ThreadControlPauseCallBack);
+                this.ThreadControlPause = new EventHandler(PauseAddSectionThread);
+                this.ThreadControlResume = new EventHandler(ResumeAddSectionThread);
                 this.ThreadControlRestorePause = new EventHandler(PauseRestoreThread);
                 this.ThreadControlRestoreResume = new EventHandler(ResumeRestoreThread);
             }
@@ -105,11 +105,11 @@ namespace MobiBackupCE.Engine
         /// <summary>
         /// Ereignisabbilder — Events Interface von AddSectionThread
         /// </summary>
-        private void ThreadControlCallBackEvent(object sender, EventArgs e)
+        private void PauseAddSectionThread(object sender, EventArgs e)
         {
             this.AddSectionThread.Suspend();
         }
-        private void ThreadControlPauseCallBack(object sender, EventArgs e)
+        private void ResumeAddSectionThread(object sender, EventArgs e)
         {
             AddSectionThread.Resume();
         }
@@ -141,8 +141,8 @@ namespace MobiBackupCE.Engine
             (this, ThreadControlPause, ThreadControlResume);
 
             param.fromCaller = this;
-            param.ProtocolCall = myEvent;
-            param.FinishAddSectionCall = myFinishEvent;
+            param.ProtocolCall = _ProtocolEvent;
+            param.FinishAddSectionCall = _FinishAddSectionsEvent;
             param.GlobalRessources = this._Globals;
             _AddSections.Enqueue(param);
         }
@@ -233,7 +233,7 @@ namespace MobiBackupCE.Engine
                             }
                     }
                     
-                    param.ProtocolCall = myEvent;
+                    param.ProtocolCall = _ProtocolEvent;
                     param.fromCaller = this;
 
                     param.UserReport.PauseCallBackNotifier = new NotifyerSpecialObject

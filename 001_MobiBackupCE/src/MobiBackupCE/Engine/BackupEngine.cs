@@ -18,15 +18,15 @@ namespace MobiBackupCE.Engine
     public class BackupEngine:ArchivBaseClass,fsArchiv
     {
         private fsSignature _Signature;
-        private OnGetSectionInstance myEvent;
+        private OnGetSectionInstance _GetSectionInstance;
         public event OnGetSectionInstance GetSectionInstance {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add {
-                myEvent += value;
+                _GetSectionInstance += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove {
-                myEvent -= value;
+                _GetSectionInstance -= value;
             }
         }
 
@@ -394,14 +394,14 @@ namespace MobiBackupCE.Engine
                         long __SectionSize = _read.ReadInt64();
 
                         int _strLenght = ReadIndexLength(1);
-                        byte[] _all = new byte[_strLenght];
+                        byte[] directoryNameBytes = new byte[_strLenght];
 
-                        _read.Read(_all, 0, _strLenght);
+                        _read.Read(directoryNameBytes, 0, _strLenght);
 
                         _strLenght = ReadIndexLength(1);
-                        byte[] _exl = new byte[_strLenght];
+                        byte[] sectionNameBytes = new byte[_strLenght];
 
-                        _read.Read(_exl, 0, _strLenght);
+                        _read.Read(sectionNameBytes, 0, _strLenght);
 
                         System.Collections.ArrayList _l1Index = new ArrayList();
 
@@ -418,12 +418,12 @@ namespace MobiBackupCE.Engine
                             _l1Index = null;
                         }
 
-                        if (myEvent != null)
+                        if (_GetSectionInstance != null)
                         {
                             SectionInstanceArgs setting = new SectionInstanceArgs();
                             setting.SectionId = sectionId;
 
-                            myEvent(ref setting);
+                            _GetSectionInstance(ref setting);
 
                             setting.Section.SectionAdress = __SectionIndexAddr;
 
@@ -432,8 +432,8 @@ namespace MobiBackupCE.Engine
                             setting.Section.Address = __SectionAddr;
                             setting.Section.NextAddress = _position;
 
-                            setting.Section.SearchPattern = new TORTAZO.Elements.PATTERN(System.Text.Encoding.Default.GetString(_all, 0, _all.Length));
-                            setting.Section.SectionName = System.Text.Encoding.Default.GetString(_exl, 0, _exl.Length);
+                            setting.Section.SearchPattern = new TORTAZO.Elements.PATTERN(System.Text.Encoding.Default.GetString(directoryNameBytes, 0, directoryNameBytes.Length));
+                            setting.Section.SectionName = System.Text.Encoding.Default.GetString(sectionNameBytes, 0, sectionNameBytes.Length);
 
                             setting.Section.Layer1Index = _l1Index;
                             setting.Section.SectionSize = __SectionSize;

@@ -10,7 +10,7 @@ namespace TORTAZO.IO
     public interface ABSTRACT_HEADER
     {
 
-        void WriteToStream(BinaryWriter _write);
+        void WriteToStream(BinaryWriter writer);
         void ReadFromStream(BinaryReader reader);
 
         /// <summary>

@@ -413,30 +413,30 @@ namespace TORTAZO.IO
             this.LastIndexRef = reader.ReadInt64();
             this.Device.DeviceId = reader.ReadInt32();
         }
-        public void WriteToStream(BinaryWriter _write)
+        public void WriteToStream(BinaryWriter writer)
         {
-            if (_write.Seek(0, SeekOrigin.Begin) != 0) throw new Exception("Could not reach BOF");
-            _write.Write(Version);
+            if (writer.Seek(0, SeekOrigin.Begin) != 0) throw new Exception("Could not reach BOF");
+            writer.Write(Version);
 
-            _write.Write(Device.DeviceName.ToCharArray());
+            writer.Write(Device.DeviceName.ToCharArray());
 
             byte[] pwBuffer = System.Text.Encoding.Default.GetBytes(_Password.ToCharArray());
             AlgorithmicHelp.XOREnDecode(pwBuffer, HeaderPasswordEncryptionKey);
-            _write.Write(pwBuffer.Length);
-            _write.Write(pwBuffer,0,pwBuffer.Length);
+            writer.Write(pwBuffer.Length);
+            writer.Write(pwBuffer,0,pwBuffer.Length);
 
-            _write.Write(TimeStamp.Created.Ticks);
-            _write.Write(TimeStamp.Updated.Ticks);
-            _write.Write(Checksum.CountSections);
-            _write.Write(Checksum.TotalBytes);
-            _write.Write(Compressed);
-            _write.Write(Checksum.ChkSize.Compressed);
-            _write.Write(Checksum.ChkSize.UnCompressed);
-            _write.Write(IndexRef);
-            _write.Write(LastIndexRef);
-            _write.Write(Device.DeviceId);
-            _write.Write(System.Text.Encoding.Default.GetBytes(Archive.Recover_CollOfSections));
-            _write.Flush();
+            writer.Write(TimeStamp.Created.Ticks);
+            writer.Write(TimeStamp.Updated.Ticks);
+            writer.Write(Checksum.CountSections);
+            writer.Write(Checksum.TotalBytes);
+            writer.Write(Compressed);
+            writer.Write(Checksum.ChkSize.Compressed);
+            writer.Write(Checksum.ChkSize.UnCompressed);
+            writer.Write(IndexRef);
+            writer.Write(LastIndexRef);
+            writer.Write(Device.DeviceId);
+            writer.Write(System.Text.Encoding.Default.GetBytes(Archive.Recover_CollOfSections));
+            writer.Flush();
 
         }
         public void SetVerify(VERIFY verify)
@@ -518,15 +518,15 @@ namespace MobiBackupCE.Engine.Threads
     #region SectionThreads
     internal class AddSectionThread : MobiBackupCE.Engine.Abstracts.SuspendableThread
     {
-        Queue jobsC;
-        BackupEngine _EngineC;
-        Queue ExceptionListC;
+        Queue _Jobs;
+        BackupEngine _Engine;
+        Queue _ExceptionList;
 
         public AddSectionThread(Queue todo, BackupEngine engine, Queue exceptions)
         {
-            this.jobsC = todo;
-            this._EngineC = engine;
-            this.ExceptionListC = exceptions;
+            this._Jobs = todo;
+            this._Engine = engine;
+            this._ExceptionList = exceptions;
         }
         GlobalFormWrapper _Globals = null;
         protected override void OnDoWork()
@@ -534,17 +534,17 @@ namespace MobiBackupCE.Engine.Threads
             _Globals = null;
             Queue JobSave, ExceptionList;
             BackupEngine Engine;
-            lock (_EngineC)
+            lock (_Engine)
             {
-                Engine = _EngineC;
+                Engine = _Engine;
             }
-            lock (ExceptionListC)
+            lock (_ExceptionList)
             {
-                ExceptionList = ExceptionListC;
+                ExceptionList = _ExceptionList;
             }
-            lock (jobsC)
+            lock (_Jobs)
             {
-                JobSave = jobsC;
+                JobSave = _Jobs;
             }
             int Id = 0;
             EventHandler FinishCall = null;
@@ -555,46 +555,46 @@ namespace MobiBackupCE.Engine.Threads
             string IOParameterProtocol = String.Empty;
             try
             {
-                foreach (BackupParameter T in JobSave)
+                foreach (BackupParameter job in JobSave)
                 {
                     Id++;
                     try
                     {
-                        T.Section.CEThreadHandler = this;
+                        job.Section.CEThreadHandler = this;
                         #region if Session
                         if (FinishCall == null)
                         {
-                            FinishCall = T.FinishAddSectionCall;
-                            ProtocollCall = T.ProtocolCall;
-                            fromCaller = T.fromCaller;
-                            UserReport = T.Section.UserReport;
-                            T.GlobalRessources.FormatWriteProvider.Refresh();
-                            _Globals = T.GlobalRessources;
+                            FinishCall = job.FinishAddSectionCall;
+                            ProtocollCall = job.ProtocolCall;
+                            fromCaller = job.fromCaller;
+                            UserReport = job.Section.UserReport;
+                            job.GlobalRessources.FormatWriteProvider.Refresh();
+                            _Globals = job.GlobalRessources;
                         }
                         #endregion
                         #region SetMarqueProcessType
                         if (Id == 1)
                         {
                             if (!SuspendIfNeeded())
-                                if (T.Section.ProgressParameters != null)
-                                    T.Section.UserReport.SetProcessType(T.Section.UserReport.ProgressBar, T.Section.ProgressParameters);
+                                if (job.Section.ProgressParameters != null)
+                                    job.Section.UserReport.SetProcessType(job.Section.UserReport.ProgressBar, job.Section.ProgressParameters);
                                 else
-                                    T.Section.UserReport.SetProcessType(T.Section.UserReport.ProgressBar, new ManualProgressParameter(true, true, T.Section.SectionName, T.Section.GetIdentification()));
+                                    job.Section.UserReport.SetProcessType(job.Section.UserReport.ProgressBar, new ManualProgressParameter(true, true, job.Section.SectionName, job.Section.GetIdentification()));
                         }
                         else
                         {
                             if (!SuspendIfNeeded())
                             {
-                                T.Section.UserReport.UpdateProcessType(T.Section.UserReport.ProgressBar);
-                                T.Section.UserReport.Notify(T.Section.SectionName, 0, 0);
+                                job.Section.UserReport.UpdateProcessType(job.Section.UserReport.ProgressBar);
+                                job.Section.UserReport.Notify(job.Section.SectionName, 0, 0);
                             }
                         }
                         #endregion
-                        T.Section.ExecutePreload(String.Empty);
-                        Interception = Engine.AddSection(T.Section, T.StrPattern);
-                        Engine.Commit(T.Section);
-                        if (T.Section.GetIdentification() == fsSectionIds.Paths)
-                            T.Section.UserReport.Notify(Sections.GlobalFormWrapper.GLOBAL_PATHS_ADDFINISH, -1, -1);
+                        job.Section.ExecutePreload(String.Empty);
+                        Interception = Engine.AddSection(job.Section, job.StrPattern);
+                        Engine.Commit(job.Section);
+                        if (job.Section.GetIdentification() == fsSectionIds.Paths)
+                            job.Section.UserReport.Notify(Sections.GlobalFormWrapper.GLOBAL_PATHS_ADDFINISH, -1, -1);
 
                         if (Interception) break;
                     }
@@ -937,11 +937,11 @@ namespace MobiBackupCE
             get { return _File1Date; }
             set { _File1Date = value; }
         }
-        DateTime _File2D;
+        DateTime _File2Date;
         public DateTime File2Date
         {
-            get { return _File2D; }
-            set { _File2D = value; }
+            get { return _File2Date; }
+            set { _File2Date = value; }
         }
         string _FileName;
         public string FileName

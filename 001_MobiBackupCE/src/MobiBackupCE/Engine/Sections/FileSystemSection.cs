@@ -25,7 +25,7 @@ namespace MobiBackupCE.Engine.Sections
 
         private long _Address;
 
-        private OnSectionPreload d;
+        private OnSectionPreload _SectionPreload;
 
         // Required by MobiBackupCE.Engine.Sections.FileSectionPool.TryParseSectionID(fsSection)
         private int _InternalId = 1;
@@ -53,21 +53,21 @@ namespace MobiBackupCE.Engine.Sections
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                this.d += value;
+                this._SectionPreload += value;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                this.d -= value;
+                this._SectionPreload -= value;
             }
         }
 
 
         public void ExecutePreload(string CallBackInfo)
         {
-            if (this.d != null)
+            if (this._SectionPreload != null)
             {
-                this.d(_UserReport, CallBackInfo);
+                this._SectionPreload(_UserReport, CallBackInfo);
             }
         }
 
@@ -202,7 +202,7 @@ namespace MobiBackupCE.Engine.Sections
         // External event handler.
         public void SetCallBack(OnSectionPreload AEvent)
         {
-            this.d = AEvent;
+            this._SectionPreload = AEvent;
         } 
     }
 }
