@@ -95,10 +95,6 @@ namespace MobiBackupManagerWin
                 DirectoryInfo target = new DirectoryInfo(this.targetDir);
                 if (!target.Exists) target.Create();
 
-
-                bool _Skip = false;
-                bool _Abort = false;
-
                 int i = 0;
 
                 foreach (string file in this.files)
@@ -108,26 +104,26 @@ namespace MobiBackupManagerWin
                     {
                         try
                         {
-                            string strMax;
+                            string unit;
                             // Picks the largest unit whose whole value is non-zero, truncating.
                             // For example, 3,500,000 bytes gives 3MB, 900,000 bytes gives 878kB,
                             // and 500 bytes gives 500B.
                             long size = Connection.GetDeviceFileSize(file) / 1024 / 1024;
-                            strMax = string.Empty;
-                            if (size > 0) strMax = "MB";
+                            unit = string.Empty;
+                            if (size > 0) unit = "MB";
                             else
                             {
                                 size = Connection.GetDeviceFileSize(file) / 1024;
-                                if (size > 0) strMax = "kB";
+                                if (size > 0) unit = "kB";
                                 else
                                 {
                                     size = Connection.GetDeviceFileSize(file);
-                                    strMax = "B";
+                                    unit = "B";
                                 }
                             }
                             // When InvokeInstance is null, every callback is silent, OnExcept
                             // included.
-                            if (this.InvokeInstance != null) this.InvokeInstance.Invoke(OnProgress, new object[] { new EventArgsProgress(-1, -1, file + " (" + size.ToString() + strMax + ")") });
+                            if (this.InvokeInstance != null) this.InvokeInstance.Invoke(OnProgress, new object[] { new EventArgsProgress(-1, -1, file + " (" + size.ToString() + unit + ")") });
 
                             switch (operation)
                             {
@@ -158,7 +154,7 @@ namespace MobiBackupManagerWin
                             this.WasError = true;
                             if (this.InvokeInstance != null)
                             {
-                                EventArgsInterrupt args = new EventArgsInterrupt(_Skip, _Abort, operation, e);
+                                EventArgsInterrupt args = new EventArgsInterrupt(false, false, operation, e);
                                 this.InvokeInstance.Invoke(this.OnExcept, new object[] { args });
                                 // Abort alone ends the run. Neither flag set retries the same file
                                 // through the while loop. Skip, alone or together with Abort,
@@ -201,8 +197,6 @@ namespace MobiBackupManagerWin
                 catch
                 {
                 }
-                bool _Skip = false;
-                bool _Abort = false;
 
                 int i = 0;
                 foreach (string file in this.files)
@@ -215,19 +209,19 @@ namespace MobiBackupManagerWin
                             FileInfo local = new FileInfo(file);
 
                             long size = local.Length / 1024 / 1024;
-                            string strMax = string.Empty;
-                            if (size > 0) strMax = "MB";
+                            string unit = string.Empty;
+                            if (size > 0) unit = "MB";
                             else
                             {
                                 size = local.Length / 1024;
-                                if (size > 0) strMax = "kB";
+                                if (size > 0) unit = "kB";
                                 else
                                 {
                                     size = local.Length;
-                                    strMax = "B";
+                                    unit = "B";
                                 }
                             }
-                            if (this.InvokeInstance != null) this.InvokeInstance.Invoke(OnProgress, new object[] { new EventArgsProgress(-1, -1, local.Name + " (" + size.ToString() + strMax + ")") });
+                            if (this.InvokeInstance != null) this.InvokeInstance.Invoke(OnProgress, new object[] { new EventArgsProgress(-1, -1, local.Name + " (" + size.ToString() + unit + ")") });
 
                             TORTAZO.IO.ARCHIVE_HEADER header = null;
                             try
@@ -241,9 +235,7 @@ namespace MobiBackupManagerWin
                                 header = null;
                             }
 
-                            string destFile = string.Empty;
-
-                            destFile = Path.Combine(targetDir, local.Name);
+                            string destFile = Path.Combine(targetDir, local.Name);
                             bool skipped = false;
                             switch (operation)
                             {
@@ -296,7 +288,7 @@ namespace MobiBackupManagerWin
                             WasError = true;
                             if (this.InvokeInstance != null)
                             {
-                                EventArgsInterrupt args = new EventArgsInterrupt(_Skip, _Abort, operation, e);
+                                EventArgsInterrupt args = new EventArgsInterrupt(false, false, operation, e);
                                 this.InvokeInstance.Invoke(OnExcept, new object[] { args });
                                 // Uses the same retry, skip and abort rules as GetFromDevice.
                                 if (args.Abort && !args.Skip) return;

@@ -55,7 +55,7 @@ namespace Mobile.Shared
 
         public Settings(string filename, IStandardSettings StandardSettings)
         {
-            FileInfo info = new FileInfo((filename));
+            FileInfo info = new FileInfo(filename);
             // An empty file is treated like a missing one.
             if (!info.Exists || info.Length == 0)
             {
@@ -136,8 +136,7 @@ namespace Mobile.Shared
 
         private Hashtable ReadSection(string SectionName)
         {
-            Hashtable subClauses = null;
-            subClauses = new Hashtable();
+            Hashtable subClauses = new Hashtable();
 
             // Copies every attribute of the current element as name to value. MoveToAttribute
             // leaves the reader on an attribute, and the next Read continues after the element.
