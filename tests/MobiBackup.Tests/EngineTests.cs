@@ -1,4 +1,4 @@
-// Engine (001) jobs, run through the example caller as the device front end joins the engine.
+// Engine jobs, run through the example caller as the device front end joins the engine.
 using System;
 using System.IO;
 using System.Linq;

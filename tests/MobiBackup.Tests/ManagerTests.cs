@@ -1,4 +1,4 @@
-// Desktop manager (002) jobs through Form1 and the classes it joins, on a device folder of the stand-in.
+// Desktop manager jobs through Form1 and the classes it joins, on a device folder of the stand-in.
 using System;
 using System.Collections;
 using System.Collections.Generic;
