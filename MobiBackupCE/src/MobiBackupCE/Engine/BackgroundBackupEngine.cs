@@ -92,14 +92,7 @@ namespace MobiBackupCE.Engine
     
         public void CloseArchiv()
         {
-            try
-            {
-                _Engine.CloseArchiv();
-            }
-            catch
-            {
-                throw;
-            }
+            _Engine.CloseArchiv();
         }
         #region Backgroundhandler -> Dreh und Angelpunkt
         /// <summary>
