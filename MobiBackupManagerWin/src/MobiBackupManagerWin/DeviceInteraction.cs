@@ -108,16 +108,17 @@ namespace MobiBackupManagerWin
                             // Picks the largest unit whose whole value is non-zero, truncating.
                             // For example, 3,500,000 bytes gives 3MB, 900,000 bytes gives 878kB,
                             // and 500 bytes gives 500B.
-                            long size = Connection.GetDeviceFileSize(file) / 1024 / 1024;
+                            long bytes = Connection.GetDeviceFileSize(file);
+                            long size = bytes / 1024 / 1024;
                             unit = string.Empty;
                             if (size > 0) unit = "MB";
                             else
                             {
-                                size = Connection.GetDeviceFileSize(file) / 1024;
+                                size = bytes / 1024;
                                 if (size > 0) unit = "kB";
                                 else
                                 {
-                                    size = Connection.GetDeviceFileSize(file);
+                                    size = bytes;
                                     unit = "B";
                                 }
                             }
